@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Norviren.net.HASP;
 using S3D_RhiExec;
 using System;
 using System.Collections.Generic;
