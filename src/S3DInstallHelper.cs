@@ -64,7 +64,7 @@ namespace Norviren.net.Installer
         /// <param name="CheckUpdates">Check for plugin updates</param>
         public static void SetPlugin(bool CheckUpdates = false)
         {
-            S3DInstallHelper.CheckUpdates = true;
+            S3DInstallHelper.CheckUpdates = CheckUpdates;
         }
         internal static S3DExtFeature[] RemoteFeatures { get; set; }
         internal static S3DExtFeature[] LocalFeatures { get; set; }

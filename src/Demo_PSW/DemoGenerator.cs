@@ -54,7 +54,7 @@ namespace Demo_PSW
                 int f = (rd.Length - 18) / 2;
                 for (int i = 0; i < f; i++)
                 {
-                    int feat = Convert.ToInt32(rd[18 + i * 2]);
+                    int feat = Convert.ToInt32(rd[18 + i * 2].ToString());
                     features2.Add(feat);
                 }
                 features = features2.ToArray();

@@ -112,7 +112,7 @@ namespace Norviren.net.Installer.Helpers
 
 		private static void SetPluginOptions(RegistryKey key, RhinoPluginInfo plugin, int rhinoVersion)
 		{
-			RegistryKey pluginsOptions = key.OpenSubKey($@"{rhinoVersion}\Global Options\Plug-Ins");
+			RegistryKey pluginsOptions = key.OpenSubKey($@"{RhinoRegistryRoot(rhinoVersion)}\Global Options\Plug-Ins");
 			if (pluginsOptions != null)
 			{
 				RegistryKey pluginOptions = pluginsOptions.OpenSubKey(plugin.PlugInId.ToString());
@@ -373,13 +373,13 @@ namespace Norviren.net.Installer.Helpers
 					string[] rplugin = plugin.Name.Split('.');
 					string filename = $@"{rplugin[rplugin.Length - 2]}.rhi";
 					string destin;
-					// The package is always written to the temp folder.
 					destin = Path.GetTempPath();
 					if (!string.IsNullOrEmpty(S3DInstallHelper.DownloadPath))
 					{
 						var plugindir = Path.Combine(S3DInstallHelper.DownloadPath, "Norviren.net", "Installer", "PlugIns");
-						if (!Directory.Exists(destin))
-							Directory.CreateDirectory(destin);
+						if (!Directory.Exists(plugindir))
+							Directory.CreateDirectory(plugindir);
+						destin = plugindir;
 					}
 
 					string plugpath = Path.Combine(destin, filename);
