@@ -13,7 +13,7 @@ namespace Norviren.net.Installer
         /// <summary>
         /// Package on the server, F&lt;id&gt;.&lt;version&gt;.zip
         /// </summary>
-        public string FileName => string.IsNullOrEmpty(Version) ? $"F{Id}.zip" : $"F{Id}.{Version}.zip";
+        public string FileName => $"F{Id}.{Version}.zip";
 
         /// <summary>
         /// True when version is greater than the other, comparing each dotted part as a number
