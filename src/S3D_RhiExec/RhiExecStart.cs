@@ -21,8 +21,6 @@ namespace S3D_RhiExec
             };
             using (Process process = Process.Start(startInfo))
             {
-                if (process == null)
-                    throw new Exception($"{rhiexec} could not be started");
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                     throw new Exception($"{rhiexec} exited with code {process.ExitCode}");

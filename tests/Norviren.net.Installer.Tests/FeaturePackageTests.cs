@@ -41,7 +41,7 @@ namespace Norviren.net.Installer.Tests
                 {
                     string system = Path.Combine(rhino.Install(7), "System");
                     var old = Guid.NewGuid();
-                    rhino.AddPlugin(Registry.CurrentUser, 7, old, "Tools", TestRhino.Norviren).Close();
+                    rhino.AddPlugin(Registry.CurrentUser, 7, old, "Tools", TestRhino.Norviren);
 
                     var plugins = S3DInstallHelper.GetPluings(MakePackage(rhino.Folder, old), 7);
 

@@ -16,8 +16,8 @@ namespace Norviren.net.Installer.Tests
             using (var rhino = new TestRhino())
             {
                 rhino.Install(7);
-                rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "Tools", TestRhino.Norviren).Close();
-                rhino.AddPlugin(Registry.CurrentUser, 7, Guid.NewGuid(), "RhinoScript", TestRhino.McNeel).Close();
+                rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "Tools", TestRhino.Norviren);
+                rhino.AddPlugin(Registry.CurrentUser, 7, Guid.NewGuid(), "RhinoScript", TestRhino.McNeel);
 
                 var own = InstHelper.GetInstalledPlugins(7);
                 var all = InstHelper.GetInstalledPlugins(7, true);
@@ -38,7 +38,7 @@ namespace Norviren.net.Installer.Tests
                 Assert.False(InstHelper.CheckRhinoScriptEnabled(7));
 
                 var id = Guid.NewGuid();
-                rhino.AddPlugin(Registry.CurrentUser, 7, id, "RhinoScript", TestRhino.McNeel).Close();
+                rhino.AddPlugin(Registry.CurrentUser, 7, id, "RhinoScript", TestRhino.McNeel);
                 Assert.True(InstHelper.CheckRhinoScriptEnabled(7));
 
                 using (var options = Registry.CurrentUser.CreateSubKey($@"{TestRhino.RhinoRoot(7)}\Global Options\Plug-Ins\{id}"))
@@ -70,9 +70,9 @@ namespace Norviren.net.Installer.Tests
             {
                 rhino.Install(7);
                 Guid own = Guid.NewGuid(), ownUser = Guid.NewGuid(), mcneel = Guid.NewGuid();
-                rhino.AddPlugin(Registry.LocalMachine, 7, own, "Tools", TestRhino.Norviren).Close();
-                rhino.AddPlugin(Registry.CurrentUser, 7, ownUser, "UserTools", TestRhino.Norviren).Close();
-                rhino.AddPlugin(Registry.LocalMachine, 7, mcneel, "RhinoScript", TestRhino.McNeel).Close();
+                rhino.AddPlugin(Registry.LocalMachine, 7, own, "Tools", TestRhino.Norviren);
+                rhino.AddPlugin(Registry.CurrentUser, 7, ownUser, "UserTools", TestRhino.Norviren);
+                rhino.AddPlugin(Registry.LocalMachine, 7, mcneel, "RhinoScript", TestRhino.McNeel);
 
                 InstHelper.CleanPlugins(InstHelper.GetInstalledPlugins(7, true));
 
@@ -99,8 +99,8 @@ namespace Norviren.net.Installer.Tests
                     foreach (string rui in new[] { "Tools.rui", "Extra.rui", "RhinoScript.rui" })
                         File.WriteAllText(Path.Combine(ui, rui), "");
                     rhino.Install(7);
-                    rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "Tools", TestRhino.Norviren, pluginFolder).Close();
-                    rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "RhinoScript", TestRhino.McNeel, rhino.Folder).Close();
+                    rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "Tools", TestRhino.Norviren, pluginFolder);
+                    rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "RhinoScript", TestRhino.McNeel, rhino.Folder);
 
                     InstHelper.RemoveRuiFiles(7);
 

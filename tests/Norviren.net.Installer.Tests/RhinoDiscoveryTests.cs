@@ -33,7 +33,7 @@ namespace Norviren.net.Installer.Tests
                 foreach (int version in new[] { 5, 6, 7, 8 })
                 {
                     rhino.Install(version, withRhinoExe: version != 8);
-                    rhino.AddPlugin(Registry.LocalMachine, version, Guid.NewGuid(), $"Tools{version}", TestRhino.Norviren).Close();
+                    rhino.AddPlugin(Registry.LocalMachine, version, Guid.NewGuid(), $"Tools{version}", TestRhino.Norviren);
                 }
 
                 var names = InstHelper.GetInstalledPlugins(-1).Select(p => p.Name).OrderBy(n => n);

@@ -56,14 +56,15 @@ namespace Norviren.net.Installer.Tests
             return installPath;
         }
 
-        public RegistryKey AddPlugin(RegistryKey hive, int version, Guid id, string name, string organization, string folder = null)
+        public void AddPlugin(RegistryKey hive, int version, Guid id, string name, string organization, string folder = null)
         {
-            var key = hive.CreateSubKey($@"{RhinoRoot(version)}\Plug-Ins\{id}");
-            key.SetValue("Name", name);
-            key.SetValue("Organization", organization);
-            if (folder != null)
-                key.SetValue("FileName", folder);
-            return key;
+            using (var key = hive.CreateSubKey($@"{RhinoRoot(version)}\Plug-Ins\{id}"))
+            {
+                key.SetValue("Name", name);
+                key.SetValue("Organization", organization);
+                if (folder != null)
+                    key.SetValue("FileName", folder);
+            }
         }
 
         public static bool PluginRegistered(RegistryKey hive, int version, Guid id)
