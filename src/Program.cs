@@ -10,7 +10,14 @@ namespace Norviren.net.Installer
         static void Main()
         {
             new Application();
-            S3DInstallHelper.StartInstaller(Assembly.GetExecutingAssembly(), -1, false, true);
+            try
+            {
+                S3DInstallHelper.StartInstaller(Assembly.GetExecutingAssembly(), -1, false, true);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Norviren.net", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }

@@ -13,13 +13,11 @@ namespace Norviren.net.Installer.Helpers
 {
     public class InstHelper
     {
-		private static void removeRuiFiles(RhinoPluginInfo rhinoPluginInfo, IEnumerable<string> ruiFiles)
+		private static void removeRuiFiles(RhinoPluginInfo rhinoPluginInfo, IEnumerable<string> ruiFiles, int rhinoVersion)
 		{
 			try
 			{
-				// The folder is fixed to the 7.0 profile whatever Rhino version the plugin list
-				// came from.
-				string folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"McNeel\Rhinoceros\7.0\UI\Plug-ins");
+				string folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), $@"McNeel\Rhinoceros\{rhinoVersion}.0\UI\Plug-ins");
 				string pluginRuiFilename = rhinoPluginInfo.Name + ".rui";
 				string filename= Path.Combine(folder, pluginRuiFilename);
 				if (File.Exists(filename))
@@ -59,7 +57,7 @@ namespace Norviren.net.Installer.Helpers
 						continue;
 					//*.rui
 					string[] ruifiles = Directory.GetFiles(rhinoPluginInfo.FolderPath, "*.rui", SearchOption.AllDirectories);
-					InstHelper.removeRuiFiles(rhinoPluginInfo, ruifiles);
+					InstHelper.removeRuiFiles(rhinoPluginInfo, ruifiles, rhinoVersion);
 
 				}
 				catch (Exception e)
@@ -77,8 +75,7 @@ namespace Norviren.net.Installer.Helpers
 			// The path goes up two levels from Rhino.exe, e.g. ...\System\Rhino.exe gives
 			// ...\Plug-ins\RhinoScript.rhp.
 			string rhinoscript = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetDirectoryName(rhino)), "Plug-ins"), "RhinoScript.rhp");
-			// Only Rhino.exe is checked for existence, not RhinoScript.rhp itself.
-			if (System.IO.File.Exists(rhino))
+			if (System.IO.File.Exists(rhinoscript))
 				return String.Format( "-_options _p _l _f \"{0}\" _enter _enter", rhinoscript);
 			throw new Exception("Missing RhinoScript.rhp");
 		}

@@ -48,12 +48,14 @@ namespace Norviren.net.Installer.Tests
         }
 
         [Fact]
-        public void RhinoScriptInstallCommandNeedsAnInstalledRhino()
+        public void RhinoScriptInstallCommandNeedsRhinoScriptInstalled()
         {
             using (var rhino = new TestRhino())
             {
                 string installPath = rhino.Install(7);
-                rhino.Install(8, withRhinoExe: false);
+                rhino.Install(8);
+                Directory.CreateDirectory(Path.Combine(installPath, "Plug-ins"));
+                File.WriteAllText(Path.Combine(installPath, "Plug-ins", "RhinoScript.rhp"), "");
 
                 string command = InstHelper.RhinoScriptInstall(7);
 
@@ -83,7 +85,7 @@ namespace Norviren.net.Installer.Tests
         }
 
         [Fact]
-        public void RemoveRuiFilesDeletesTheVendorsToolbarsFromTheRhino7UserFolder()
+        public void RemoveRuiFilesDeletesTheVendorsToolbarsFromTheUserFolderOfItsVersion()
         {
             string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             using (var rhino = new TestRhino())
@@ -91,20 +93,24 @@ namespace Norviren.net.Installer.Tests
                 try
                 {
                     Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", rhino.Folder);
-                    string ui = Path.Combine(rhino.Folder, "McNeel", "Rhinoceros", "7.0", "UI", "Plug-ins");
+                    string ui = Path.Combine(rhino.Folder, "McNeel", "Rhinoceros", "6.0", "UI", "Plug-ins");
+                    string ui7 = Path.Combine(rhino.Folder, "McNeel", "Rhinoceros", "7.0", "UI", "Plug-ins");
                     string pluginFolder = Path.Combine(rhino.Folder, "Tools");
                     Directory.CreateDirectory(Path.Combine(pluginFolder, "UI"));
                     Directory.CreateDirectory(ui);
+                    Directory.CreateDirectory(ui7);
                     File.WriteAllText(Path.Combine(pluginFolder, "UI", "Extra.rui"), "");
                     foreach (string rui in new[] { "Tools.rui", "Extra.rui", "RhinoScript.rui" })
                         File.WriteAllText(Path.Combine(ui, rui), "");
-                    rhino.Install(7);
-                    rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "Tools", TestRhino.Norviren, pluginFolder);
-                    rhino.AddPlugin(Registry.LocalMachine, 7, Guid.NewGuid(), "RhinoScript", TestRhino.McNeel, rhino.Folder);
+                    File.WriteAllText(Path.Combine(ui7, "Tools.rui"), "");
+                    rhino.Install(6);
+                    rhino.AddPlugin(Registry.LocalMachine, 6, Guid.NewGuid(), "Tools", TestRhino.Norviren, pluginFolder);
+                    rhino.AddPlugin(Registry.LocalMachine, 6, Guid.NewGuid(), "RhinoScript", TestRhino.McNeel, rhino.Folder);
 
-                    InstHelper.RemoveRuiFiles(7);
+                    InstHelper.RemoveRuiFiles(6);
 
                     Assert.Equal(new[] { "RhinoScript.rui" }, Directory.GetFiles(ui).Select(Path.GetFileName));
+                    Assert.True(File.Exists(Path.Combine(ui7, "Tools.rui")));
                 }
                 finally
                 {
