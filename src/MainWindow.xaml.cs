@@ -89,10 +89,10 @@ namespace Norviren.net.Installer {
         public void Previous() {
             if (this._Current.PreviousControl != null) {
                 this._Current.OnPreviousClick();
+                this._Current.OnHide(true);
                 this._Current = this._Current.PreviousControl;
                 Control ctr = this._Current as Control;
                 ctr.Height = 450;
-                this._Current.OnHide(true);
                 MainPanel.Children.Clear();
                 MainPanel.Children.Add(ctr);
                 this.EnableAllControls();

@@ -313,7 +313,7 @@ namespace Norviren.net.Installer
                                     feat.Name = reader.Value;
                                     feat.Version = versionValue;
                                     int num;
-                                    if (int.TryParse(versionValue.Split('.')[0], out num))
+                                    if (int.TryParse(versionValue?.Split('.')[0], out num))
                                     {
                                         if(rhinoVersion==6 && num < 7 || num == rhinoVersion || rhinoVersion == -1)
                                         {

@@ -258,13 +258,14 @@ namespace Norviren.net.Installer.Helpers
 				key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path);
 			}
 			key?.SetValue(keyName, value);
+			key?.Close();
 		}
 
 		private static string ReadSpecificRegKey(string path, string keyName)
 		{
 			// Non-string values and a missing key both read as null.
-			var value = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path, false)?.GetValue(keyName) as string;
-			return value;
+			using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path, false))
+				return key?.GetValue(keyName) as string;
 		}
 		public static S3DInstallFeatureCollection GetKeyFeatures()
 		{

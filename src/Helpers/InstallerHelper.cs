@@ -30,7 +30,7 @@ namespace Norviren.net.Installer.Helpers
             int FeatureNr = 0;
             if (fileName != null && fileName.StartsWith("F", StringComparison.CurrentCultureIgnoreCase))
             {
-                var righostr = fileName.Split('.')[0].Replace("F", string.Empty);
+                var righostr = fileName.Split('.')[0].Substring(1);
                 if (!int.TryParse(righostr, out FeatureNr))
                     throw new Exception(string.Format("Invalid installation file {0}", ZipFile));
             }
@@ -42,9 +42,8 @@ namespace Norviren.net.Installer.Helpers
                     {
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
-                            byte[] data = new byte[ze.Size];
-                            zipInput.Read(data, (int)ze.Offset, data.Length);
-                            memoryStream.Write(data, 0, data.Length);
+                            zipInput.CopyTo(memoryStream);
+                            byte[] data = memoryStream.ToArray();
                             if (ze.Name.Equals("uninstall.txt", StringComparison.OrdinalIgnoreCase))
                             {
                                 foreach (string s in Encoding.UTF8.GetString(data)
@@ -60,7 +59,7 @@ namespace Norviren.net.Installer.Helpers
                             {
                                 S3DPlugin newPlugin =
                                     new S3DPlugin($"PlugIns.F{FeatureNr}.{ze.Name}");
-                                newPlugin.Content = memoryStream.GetBuffer();
+                                newPlugin.Content = data;
                                 list.Add(newPlugin);
                             }
 
@@ -83,12 +82,17 @@ namespace Norviren.net.Installer.Helpers
                 {
                     foreach (var entry in archive.Entries)
                     {
-                        var entryStream = entry.Open();
-                        var outFile = System.IO.Path.Combine(DestinationFolder, entry.Name);
+                        var outFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(DestinationFolder, entry.FullName));
+                        if (!outFile.StartsWith(System.IO.Path.GetFullPath(DestinationFolder).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar))
+                            throw new IOException($"{entry.FullName} lies outside {DestinationFolder}");
+                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(outFile));
+                        if (string.IsNullOrEmpty(entry.Name))
+                            continue;
                         if (System.IO.File.Exists(outFile))
                             System.IO.File.Delete(outFile);
                         if (!System.IO.File.Exists(outFile))
                             using (var outStream = new FileStream(outFile, System.IO.FileMode.CreateNew))
+                            using (var entryStream = entry.Open())
                                 entryStream.CopyTo(outStream);
                     }
                 }
@@ -167,7 +171,7 @@ namespace Norviren.net.Installer.Helpers
                         {
                             var target = CopyToMemory(source);
                             var dllString = item.Replace("Norviren.net.Installer.Installer.", string.Empty);
-                            System.IO.File.WriteAllBytes(System.IO.Path.Combine(path, dllString), target.GetBuffer());
+                            System.IO.File.WriteAllBytes(System.IO.Path.Combine(path, dllString), target.ToArray());
                         }
                     }
                     catch
@@ -183,7 +187,7 @@ namespace Norviren.net.Installer.Helpers
                         {
                             var target = CopyToMemory(source);
                             var exeString = item.Replace("Norviren.net.Installer.Installer.", string.Empty);
-                            System.IO.File.WriteAllBytes(System.IO.Path.Combine(S3DInstallHelper.DownloadPath, "Norviren.net", "Installer", exeString), target.GetBuffer());
+                            System.IO.File.WriteAllBytes(System.IO.Path.Combine(S3DInstallHelper.DownloadPath, "Norviren.net", "Installer", exeString), target.ToArray());
                         }
                     }
                     catch

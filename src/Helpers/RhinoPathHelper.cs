@@ -125,7 +125,9 @@ namespace Norviren.net.Installer.Helpers
 						// non-string values become null.
 						plugin.PluginOptions.Add(k, pluginOptions.GetValue(k) as string);
 					}
+					pluginOptions.Close();
 				}
+				pluginsOptions.Close();
 			}
 		}
 		private static void RemovePlugInFromRegistry(RegistryKey key, Guid pluginId, int rhinoVersion)
@@ -136,8 +138,9 @@ namespace Norviren.net.Installer.Helpers
 
 				// The key is opened only to test for it; DeleteSubKeyTree with false does not
 				// throw when it is absent.
-				if (key.OpenSubKey(pluginKeyTree) != null)
-					key.DeleteSubKeyTree(pluginKeyTree, false);
+				using (RegistryKey found = key.OpenSubKey(pluginKeyTree))
+					if (found != null)
+						key.DeleteSubKeyTree(pluginKeyTree, false);
 			}
 			catch
 			{
@@ -206,6 +209,7 @@ namespace Norviren.net.Installer.Helpers
 						}
 
 					}
+					norvirenKey.Close();
 					SetPluginOptions(key, norvirenPlugin, rhinoVersion);
 					return norvirenPlugin;
 				}
@@ -287,6 +291,7 @@ namespace Norviren.net.Installer.Helpers
 
 						}
 					}
+					pluginsRegkey.Close();
 				}
 				return Installs.ToArray();
 			}
@@ -423,11 +428,11 @@ namespace Norviren.net.Installer.Helpers
 			RegistryKey insKey = rk.OpenSubKey(@"Software\Norviren.net\", true);
 			try
 			{
-				insKey.DeleteSubKeyTree(assembly.FullName, false);
+				insKey?.DeleteSubKeyTree(assembly.FullName, false);
 			}
 			finally
 			{
-				insKey.Close();
+				insKey?.Close();
 				rk.Close();
 			}
 			#endregion 

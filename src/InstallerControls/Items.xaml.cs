@@ -214,6 +214,13 @@ namespace Norviren.net.Installer.InstallerControls
 
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            timer.Dispose();
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message);
+                ParentWindow.btnPrevious.IsEnabled = true;
+                return;
+            }
             ParentWindow.GoNext();
         }
 
@@ -230,14 +237,14 @@ namespace Norviren.net.Installer.InstallerControls
             client.DownloadFileCompleted += client_DownloadFileCompleted;
 
             tokens = new List<Token>();
-            isBusy = true;
             foreach (S3DExtFeature feature in toUpdate)
             {
+                Token token = null;
                 try
                 {
                     tempFile = Path.GetTempFileName();
                     string remoteUri = $"{url}/{feature.FileName}";
-                    Token token = new Token(feature, tempFile);
+                    token = new Token(feature, tempFile);
 
                     if (!string.IsNullOrEmpty(S3DInstallHelper.DownloadPath))
                     {
@@ -266,14 +273,17 @@ namespace Norviren.net.Installer.InstallerControls
                         lblStatusFeatures.Content = ($"Downloading {features[feature.Id]?.ToString()}");
                     });
 
+                    isBusy = true;
                     client.DownloadFileAsync(new Uri(remoteUri), tempFile, token);
 
                     do
                     {
                     } while (client.IsBusy || Items.isBusy);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (token != null)
+                        token.Error = ex;
                 }
             }
 
@@ -304,11 +314,12 @@ namespace Norviren.net.Installer.InstallerControls
                 }
             }
 
+            var installs = this.Dispatcher.Invoke(() => lstItemsFound.Items.Cast<S3DPlugin>().ToList());
             int count1 = 0;
-            foreach (S3DPlugin item in (IEnumerable)lstItemsFound.Items)
+            foreach (S3DPlugin item in installs)
             {
                 ++count1;
-                int percentProgress = 100 * count1 / lstItemsFound.Items.Count;
+                int percentProgress = 100 * count1 / installs.Count;
                 (sender as BackgroundWorker).ReportProgress(percentProgress,
                     (object)$"Installing {item.ListName}");
                 if (item != null)

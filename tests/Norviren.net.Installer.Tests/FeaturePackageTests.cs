@@ -4,6 +4,7 @@ using Norviren.net.Installer.Helpers;
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
@@ -17,7 +18,9 @@ namespace Norviren.net.Installer.Tests
         private static string MakePackage(string folder, Guid uninstall)
         {
             string zip = Path.Combine(folder, "F101.7.1.0.0.zip");
-            using (var output = new ZipOutputStream(File.Create(zip)))
+            // A hash passes the bytes through unchanged and cannot seek, so each entry's sizes
+            // follow its data, as a streaming zip writer leaves them.
+            using (var output = new ZipOutputStream(new CryptoStream(File.Create(zip), SHA1.Create(), CryptoStreamMode.Write)))
             {
                 foreach (var entry in new[] {
                     Tuple.Create("First_Tool.rhi", First),
