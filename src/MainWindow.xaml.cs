@@ -18,10 +18,10 @@ namespace Norviren.net.Installer {
             if (rhinoStart != -1) {
                 RhinoVersion=rhinoStart;
             }
-            var ractual = new InstallerControls.Welcome(null,this,RhinoVersion);
+            var welcome = new InstallerControls.Welcome(null,this,RhinoVersion);
             var accept = new InstallerControls.AcceptLicence(this);
-            accept.PreviousControl = ractual;
-            ractual.NextControl = accept;
+            accept.PreviousControl = welcome;
+            welcome.NextControl = accept;
 
 
             var hasp = new InstallerControls.HaspInstall(this);
@@ -46,9 +46,9 @@ namespace Norviren.net.Installer {
 
 
             items.NextControl = end;
-            _Current = ractual;
+            _Current = welcome;
             _Current.OnShow();
-            MainPanel.Children.Add(ractual);
+            MainPanel.Children.Add(welcome);
 
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             Title = string.Format("{0} Release {1}", Title, version);

@@ -127,13 +127,13 @@ namespace Norviren.net.Installer.Helpers
 				{
 					// The key is opened from the plugin's own hive, so the hive prefix of RegPath
 					// must be stripped to get a relative path.
-					using (RegistryKey hklm = RegistryKey.OpenBaseKey(plugin.Hive, Microsoft.Win32.RegistryView.Registry64))
+					using (RegistryKey baseKey = RegistryKey.OpenBaseKey(plugin.Hive, Microsoft.Win32.RegistryView.Registry64))
 					{
 						string regPath = plugin.RegPath?.Replace(@"HKEY_LOCAL_MACHINE\", "");
 						if (plugin.Hive == RegistryHive.CurrentUser)
 							regPath = plugin.RegPath?.Replace(@"HKEY_CURRENT_USER\", "");
 						// Errors are swallowed so one failing plugin does not stop the others.
-						hklm.DeleteSubKeyTree(regPath, false);
+						baseKey.DeleteSubKeyTree(regPath, false);
 						string folder = plugin.FolderPath;
 					}
 				}

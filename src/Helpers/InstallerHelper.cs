@@ -17,7 +17,7 @@ namespace Norviren.net.Installer.Helpers
         public static List<S3DPlugin> ZipHeaders(string ZipFile, out System.Guid[] toRemove)
         {
             toRemove = new System.Guid[0];
-            var toremove = new List<Guid>();
+            var uninstallIds = new List<Guid>();
             if (!File.Exists(ZipFile))
                 return new List<S3DPlugin>();
             var temp = File.ReadAllBytes(ZipFile);
@@ -30,8 +30,8 @@ namespace Norviren.net.Installer.Helpers
             int FeatureNr = 0;
             if (fileName != null && fileName.StartsWith("F", StringComparison.CurrentCultureIgnoreCase))
             {
-                var righostr = fileName.Split('.')[0].Substring(1);
-                if (!int.TryParse(righostr, out FeatureNr))
+                var featureNrText = fileName.Split('.')[0].Substring(1);
+                if (!int.TryParse(featureNrText, out FeatureNr))
                     throw new Exception(string.Format("Invalid installation file {0}", ZipFile));
             }
             using (Stream fInput = new FileStream(ZipFile, FileMode.Open))
@@ -52,7 +52,7 @@ namespace Norviren.net.Installer.Helpers
                                 {
                                     Guid currGuid;
                                     if (Guid.TryParse(s, out currGuid))
-                                        toremove.Add(currGuid);
+                                        uninstallIds.Add(currGuid);
                                 }
                             }
                             else
@@ -69,7 +69,7 @@ namespace Norviren.net.Installer.Helpers
                 }
             }
 
-            toRemove = toremove.ToArray();
+            toRemove = uninstallIds.ToArray();
 
             return list;
         }

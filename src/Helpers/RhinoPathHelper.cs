@@ -189,10 +189,10 @@ namespace Norviren.net.Installer.Helpers
 						{
 							// IndexOf throws when Name is null; the catch then returns null for
 							// this plugin.
-							int Qname = file.IndexOf(norvirenPlugin.Name);
-							if (Qname != -1)
+							int nameIndex = file.IndexOf(norvirenPlugin.Name);
+							if (nameIndex != -1)
 							{
-								int nextIndex = file.IndexOf(@"\", Qname);
+								int nextIndex = file.IndexOf(@"\", nameIndex);
 								if (nextIndex != -1)
 								{
 									// E.g. ...\Plug-ins\Foo\bin\Foo.rhp with Name Foo gives
@@ -266,10 +266,10 @@ namespace Norviren.net.Installer.Helpers
 								string file = norvirenInst.PlugIn["FileName"];
 								if (file.Contains("Plug-ins"))
 								{
-									int Qname = file.IndexOf(norvirenInst.Name);
-									if (Qname != -1)
+									int nameIndex = file.IndexOf(norvirenInst.Name);
+									if (nameIndex != -1)
 									{
-										int nextIndex = file.IndexOf(@"\", Qname);
+										int nextIndex = file.IndexOf(@"\", nameIndex);
 										if (nextIndex != -1)
 										{
 											string fold = file.Substring(0, nextIndex);
@@ -313,19 +313,19 @@ namespace Norviren.net.Installer.Helpers
 				}
 				bool currentNorviren = false;
 
-				using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64))
+				using (RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64))
 				{
-					var user = GetInstalledPluginsByKey(hklm, true, rhinoVersion, IncludeMcNeel);
+					var user = GetInstalledPluginsByKey(hkcu, true, rhinoVersion, IncludeMcNeel);
 					Plugins.AddRange(user);
 					// The 32-bit user view is read only when the 64-bit user view gave no plugins,
 					// so the same entries are not added twice.
 					if (user?.Length != 0)
 						currentNorviren = true;
 				}
-				using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32))
+				using (RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32))
 				{
 					if (!currentNorviren)
-						Plugins.AddRange(GetInstalledPluginsByKey(hklm, true, rhinoVersion, IncludeMcNeel));
+						Plugins.AddRange(GetInstalledPluginsByKey(hkcu, true, rhinoVersion, IncludeMcNeel));
 				}
 				return Plugins.ToArray();
 			}
@@ -471,21 +471,21 @@ namespace Norviren.net.Installer.Helpers
 
 				// The plugin is looked for in every hive and view, and removed from each where
 				// found.
-				using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64))
+				using (RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64))
 				{
-					RhinoPluginInfo plugin = GetInstalledPlugin(hklm, pluginId, true, currentRhinoVersion);
+					RhinoPluginInfo plugin = GetInstalledPlugin(hkcu, pluginId, true, currentRhinoVersion);
 					if (plugin != null)
 					{
-						RemovePlugInFromRegistry(hklm, pluginId, currentRhinoVersion);
+						RemovePlugInFromRegistry(hkcu, pluginId, currentRhinoVersion);
 						TryRemovePluginFiles(plugin);
 					}
 				}
-				using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32))
+				using (RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32))
 				{
-					RhinoPluginInfo plugin = GetInstalledPlugin(hklm, pluginId, true, currentRhinoVersion);
+					RhinoPluginInfo plugin = GetInstalledPlugin(hkcu, pluginId, true, currentRhinoVersion);
 					if (plugin != null)
 					{
-						RemovePlugInFromRegistry(hklm, pluginId, currentRhinoVersion);
+						RemovePlugInFromRegistry(hkcu, pluginId, currentRhinoVersion);
 						TryRemovePluginFiles(plugin);
 					}
 				}
@@ -496,9 +496,9 @@ namespace Norviren.net.Installer.Helpers
 		{
 			// Removing the plugins listed in the zip clears old copies before the new ones are
 			// installed.
-			S3DPlugin[] names = InstallerHelper.ZipHeaders(ZipFile, out Guid[] plugindIn).ToArray();
-			if (plugindIn != null)
-				foreach (Guid guid in plugindIn)
+			S3DPlugin[] names = InstallerHelper.ZipHeaders(ZipFile, out Guid[] pluginIds).ToArray();
+			if (pluginIds != null)
+				foreach (Guid guid in pluginIds)
 					RemovePlugin(guid, rhinoVersion);
 			return names;
 		}
@@ -583,15 +583,15 @@ namespace Norviren.net.Installer.Helpers
 	}
 	public class S3DPlugin : S3DFeature
 	{
-		public S3DPlugin(string PlugiIn) : base()
+		public S3DPlugin(string resourceName) : base()
 		{
 			// Expects names like "...PlugIns.F<id>.<Name>.rhi"; the part after PlugIns gives the
 			// id and the one after that the list name.
-			List<string> values = new List<string>(PlugiIn.Split(".".ToCharArray()));
+			List<string> values = new List<string>(resourceName.Split(".".ToCharArray()));
 			int Pindex = values.IndexOf("PlugIns");
 			// A name with fewer than two parts after "PlugIns" throws here.
 			ListName = values[Pindex + 2].Replace("_rhino6_x64", string.Empty).Replace("_", " ");
-			Name = PlugiIn;
+			Name = resourceName;
 			// The first character of the id part is dropped before parsing, e.g. "F12" gives 12.
 			if (Int32.TryParse(values[Pindex + 1].Remove(0, 1), out int v))
 				Id = v;

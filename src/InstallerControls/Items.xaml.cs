@@ -149,9 +149,9 @@ namespace Norviren.net.Installer.InstallerControls
                 if (S3DInstallHelper.RemoteFeatures.Length == 0)
                     throw new Exception("Some problems encountered reading remote features. Try later");
 
-                string[] keyIds;
-                string[] keyInfos;
-                switch (InstHelper.CheckKeyIsIn(out keyIds, out keyInfos))
+                string[] keyFeatureNames;
+                string[] keyFeatureIds;
+                switch (InstHelper.CheckKeyIsIn(out keyFeatureNames, out keyFeatureIds))
                 {
                     case InstHelper.HaspKeyStatusRequest.Abort:
                         throw new Exception("Action aborted");
@@ -160,14 +160,14 @@ namespace Norviren.net.Installer.InstallerControls
                     case InstHelper.HaspKeyStatusRequest.NoFeaturesFound:
                         throw new Exception("Sorry, no valid features found in your key.");
                 }
-                int[] activeFeatures = InstHelper.GetActiveFeatures(out keyIds, out keyInfos);
+                int[] activeFeatures = InstHelper.GetActiveFeatures(out keyFeatureNames, out keyFeatureIds);
                 foreach (S3DExtFeature remoteFeature in S3DInstallHelper.RemoteFeatures)
                 {
                     string localVersion = S3DInstallHelper.CurrentLocalVersion(remoteFeature);
                     if (S3DExtFeature.IsGreater(remoteFeature.Version, localVersion))
                     {
-                        string featureLicenseKey;
-                        if (InstHelper.CheckIsValidFeature(remoteFeature.Id, out featureLicenseKey))
+                        string featureError;
+                        if (InstHelper.CheckIsValidFeature(remoteFeature.Id, out featureError))
                         {
                             features.Add(remoteFeature.Id, remoteFeature);
                             localFeatures.Add(remoteFeature);
@@ -315,11 +315,11 @@ namespace Norviren.net.Installer.InstallerControls
             }
 
             var installs = this.Dispatcher.Invoke(() => lstItemsFound.Items.Cast<S3DPlugin>().ToList());
-            int count1 = 0;
+            int count = 0;
             foreach (S3DPlugin item in installs)
             {
-                ++count1;
-                int percentProgress = 100 * count1 / installs.Count;
+                ++count;
+                int percentProgress = 100 * count / installs.Count;
                 (sender as BackgroundWorker).ReportProgress(percentProgress,
                     (object)$"Installing {item.ListName}");
                 if (item != null)
@@ -346,9 +346,9 @@ namespace Norviren.net.Installer.InstallerControls
 
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double num1 = double.Parse(e.BytesReceived.ToString());
-            double num2 = double.Parse(e.TotalBytesToReceive.ToString());
-            double percentage = num1 / num2 * 100.0;
+            double received = double.Parse(e.BytesReceived.ToString());
+            double total = double.Parse(e.TotalBytesToReceive.ToString());
+            double percentage = received / total * 100.0;
             this.Dispatcher.Invoke(() =>
             {
                 this.PBarFeatures.Value = (double)int.Parse(Math.Truncate(percentage).ToString());
