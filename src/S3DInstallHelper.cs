@@ -51,7 +51,7 @@ namespace Norviren.net.Installer
 
         public static string GetRhinoPath(int rhinoVersion)
         {
-            return RhinoPathHelper.GetRhino6x64Path(rhinoVersion);
+            return RhinoPathHelper.GetRhinoExePath(rhinoVersion);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Norviren.net.Installer
             }
             else
             {
-                if (!File.Exists(RhinoPathHelper.GetRhino6x64Path(rhinoVersion)))
+                if (!File.Exists(RhinoPathHelper.GetRhinoExePath(rhinoVersion)))
                 {
                     throw new Exception(string.Format("McNeel Rhinoceros {0}.0 not found. Please, ensure the software is correctly installed before to continue.", rhinoVersion));
                 }

@@ -71,7 +71,7 @@ namespace Norviren.net.Installer.Helpers
 		}
 		public static string RhinoScriptInstall(int rhinoVersion)
 		{
-			string rhino = RhinoPathHelper.GetRhino6x64Path(rhinoVersion);
+			string rhino = RhinoPathHelper.GetRhinoExePath(rhinoVersion);
 			// The path goes up two levels from Rhino.exe, e.g. ...\System\Rhino.exe gives
 			// ...\Plug-ins\RhinoScript.rhp.
 			string rhinoscript = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetDirectoryName(rhino)), "Plug-ins"), "RhinoScript.rhp");

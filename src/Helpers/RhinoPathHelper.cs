@@ -34,7 +34,7 @@ namespace Norviren.net.Installer.Helpers
 		{
 			get;set;
 		}
-		public static string GetRhino6x64Path(int rhinoVersion)
+		public static string GetRhinoExePath(int rhinoVersion)
 		{
 			// Returns the executable path, or null when the version's Install key or both values
 			// are missing.
@@ -92,7 +92,7 @@ namespace Norviren.net.Installer.Helpers
 							// Versions 5 and older are skipped.
 							if (version <= 5)
 								continue;
-							string InstallPath = GetRhino6x64Path(version);
+							string InstallPath = GetRhinoExePath(version);
 							// A version key is listed only when its Rhino.exe exists on disk.
 							if (!File.Exists(InstallPath))
 								continue;

@@ -13,7 +13,7 @@ namespace S3D_RhiExec
     {
         public void RhinoInstall(int rhinoVersion, string[] args)
         {
-            string rhiexec = Path.Combine(Path.GetDirectoryName(RhinoPathHelper.GetRhino6x64Path(rhinoVersion)), "rhiexec.exe");
+            string rhiexec = Path.Combine(Path.GetDirectoryName(RhinoPathHelper.GetRhinoExePath(rhinoVersion)), "rhiexec.exe");
             var startInfo = new ProcessStartInfo(rhiexec, string.Join(" ", args.Select(a => $"\"{a}\"")))
             {
                 UseShellExecute = false,
