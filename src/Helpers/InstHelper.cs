@@ -134,7 +134,6 @@ namespace Norviren.net.Installer.Helpers
 							regPath = plugin.RegPath?.Replace(@"HKEY_CURRENT_USER\", "");
 						// Errors are swallowed so one failing plugin does not stop the others.
 						baseKey.DeleteSubKeyTree(regPath, false);
-						string folder = plugin.FolderPath;
 					}
 				}
 				catch

@@ -452,7 +452,6 @@ namespace Norviren.net.Installer.Helpers
 		{
 			try
 			{
-				int[] rhinoVersions = GetRhinoVersions();
 				currentRhinoVersion = rhinoVersion;
 				// Version 0 means nothing is removed.
 				if (currentRhinoVersion == 0 )
@@ -558,7 +557,6 @@ namespace Norviren.net.Installer.Helpers
 					assembly = Assembly.GetExecutingAssembly();
 
 				Stream stream = assembly .GetManifestResourceStream(resourceName);
-				var r = assembly.GetManifestResourceNames();
 				if (stream == null)
 				{
 					throw new Exception($"{resourceName} does not found.");

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Windows.Controls;
 
 namespace Norviren.net.Installer.InstallerControls
@@ -29,7 +28,6 @@ namespace Norviren.net.Installer.InstallerControls
             {
 				try
 				{
-					var asm = Assembly.GetExecutingAssembly();
 					var processStartInfo = new ProcessStartInfo(Path.Combine(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), "Norviren.net", "Products"), "haspdinst.exe"))
 					{
 						Verb = "runas",

@@ -178,7 +178,7 @@ namespace Norviren.net.Installer.InstallerControls
                 toUpdate = new List<S3DExtFeature>();
                 foreach (int num in activeFeatures)
                 {
-                    lstItemsError.Items.Add((object)("Active feature found: #" + num.ToString()));
+                    lstItemsError.Items.Add("Active feature found: #" + num.ToString());
                     currentFeature = num;
                     tempFile = Path.GetTempFileName();
                     try
@@ -186,14 +186,13 @@ namespace Norviren.net.Installer.InstallerControls
                         if (features.ContainsKey(num))
                         {
                             S3DExtFeature feature = features[num];
-                            var item = feature;
-                            lstFeatures.Items.Add((object)item);
+                            lstFeatures.Items.Add(feature);
                             toUpdate.Add(feature);
                         }
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine((object)ex);
+                        Console.WriteLine(ex);
                     }
                 }
                 if (lstFeatures.Items.Count == 0)
@@ -321,7 +320,7 @@ namespace Norviren.net.Installer.InstallerControls
                 ++count;
                 int percentProgress = 100 * count / installs.Count;
                 (sender as BackgroundWorker).ReportProgress(percentProgress,
-                    (object)$"Installing {item.ListName}");
+                    $"Installing {item.ListName}");
                 if (item != null)
                     RhinoPathHelper.InstallPlugins(item, (int)ParentWindow.RhinoVersion);
             }
@@ -346,12 +345,12 @@ namespace Norviren.net.Installer.InstallerControls
 
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double received = double.Parse(e.BytesReceived.ToString());
-            double total = double.Parse(e.TotalBytesToReceive.ToString());
+            double received = e.BytesReceived;
+            double total = e.TotalBytesToReceive;
             double percentage = received / total * 100.0;
             this.Dispatcher.Invoke(() =>
             {
-                this.PBarFeatures.Value = (double)int.Parse(Math.Truncate(percentage).ToString());
+                this.PBarFeatures.Value = int.Parse(Math.Truncate(percentage).ToString());
             });
         }
 
@@ -393,9 +392,9 @@ namespace Norviren.net.Installer.InstallerControls
 
             protected override WebRequest GetWebRequest(Uri uri)
             {
-                WebRequest webRequest = (WebRequest)base.GetWebRequest(uri);
+                WebRequest webRequest = base.GetWebRequest(uri);
                 if (webRequest == null)
-                    return (WebRequest)null;
+                    return null;
                 int millisecondsTimeout = (int)this.Timeout.TotalMilliseconds;
                 webRequest.Timeout = millisecondsTimeout;
                 if (!(webRequest is HttpWebRequest httpWebRequest))

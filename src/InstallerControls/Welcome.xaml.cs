@@ -32,7 +32,7 @@ namespace Norviren.net.Installer.InstallerControls
             if (!rhinoStart.HasValue)
             {
                 foreach (int num in rhinoVersions)
-                    this.rhinoVersion.Items.Add((object) num);
+                    this.rhinoVersion.Items.Add(num);
                 this.rhinoVersion.SelectedIndex = -1;
             }
             else
@@ -45,7 +45,7 @@ namespace Norviren.net.Installer.InstallerControls
 
         public IS3DInstallationForm NextControl { get; set;  }
 
-        IS3DInstallationForm IS3DInstallationForm.PreviousControl => (IS3DInstallationForm) null;
+        IS3DInstallationForm IS3DInstallationForm.PreviousControl => null;
 
         public MainWindow ParentWindow { get; private set; }
 
