@@ -13,7 +13,7 @@ namespace Norviren.net.Installer.Helpers
 {
     public class InstHelper
     {
-		private static void removeRuiFiles(RhinoPluginInfo rhinoPluginInfo, IEnumerable<string> ruiFiles, int rhinoVersion)
+		private static void RemoveRuiFiles(RhinoPluginInfo rhinoPluginInfo, IEnumerable<string> ruiFiles, int rhinoVersion)
 		{
 			try
 			{
@@ -57,7 +57,7 @@ namespace Norviren.net.Installer.Helpers
 						continue;
 					//*.rui
 					string[] ruifiles = Directory.GetFiles(rhinoPluginInfo.FolderPath, "*.rui", SearchOption.AllDirectories);
-					InstHelper.removeRuiFiles(rhinoPluginInfo, ruifiles, rhinoVersion);
+					InstHelper.RemoveRuiFiles(rhinoPluginInfo, ruifiles, rhinoVersion);
 
 				}
 				catch (Exception e)

@@ -232,41 +232,41 @@ namespace Norviren.net.Installer.Helpers
 					string[] pluginsReg = pluginsRegkey.GetSubKeyNames();
 					foreach (string pluginReg in pluginsReg)
 					{
-						using (RegistryKey norvirenKey = pluginsRegkey.OpenSubKey(pluginReg))
+						using (RegistryKey pluginKey = pluginsRegkey.OpenSubKey(pluginReg))
 						{
-							string organization = norvirenKey.GetValue("Organization") as string;
-							string folder = norvirenKey.GetValue("FileName") as string;
-							string name = norvirenKey.GetValue("Name") as string;
+							string organization = pluginKey.GetValue("Organization") as string;
+							string folder = pluginKey.GetValue("FileName") as string;
+							string name = pluginKey.GetValue("Name") as string;
 							Microsoft.Win32.RegistryHive hive = RegistryHive.LocalMachine;
 							if (IsJusMe)
 								hive = RegistryHive.CurrentUser;
 
 							// The Guid constructor throws on a subkey name that is not a GUID, and
 							// the whole call then fails.
-							RhinoPluginInfo norvirenInst = new RhinoPluginInfo( new Guid(pluginReg), hive)
+							RhinoPluginInfo pluginInfo = new RhinoPluginInfo( new Guid(pluginReg), hive)
 							{
 								Organization = organization,
-								RegPath = norvirenKey.ToString(),
+								RegPath = pluginKey.ToString(),
 								FolderPath = folder,
 								JusMe = IsJusMe,
 								Name = name
 							};
-							using (RegistryKey commands = norvirenKey.OpenSubKey($@"CommandList"))
-								norvirenInst.CommandList = commands?.GetValueNames();
-							using (RegistryKey plugin = norvirenKey.OpenSubKey($@"PlugIn"))
+							using (RegistryKey commands = pluginKey.OpenSubKey($@"CommandList"))
+								pluginInfo.CommandList = commands?.GetValueNames();
+							using (RegistryKey plugin = pluginKey.OpenSubKey($@"PlugIn"))
 							{
 								if (plugin != null)
 									foreach (string n in plugin.GetValueNames())
-										norvirenInst.PlugIn.Add(n, plugin.GetValue(n) as string);
+										pluginInfo.PlugIn.Add(n, plugin.GetValue(n) as string);
 							}
 
 							//check UI folder is obsoleted:
-							if (norvirenInst.PlugIn.ContainsKey("FileName") && !string.IsNullOrEmpty( norvirenInst.PlugIn["FileName"]))
+							if (pluginInfo.PlugIn.ContainsKey("FileName") && !string.IsNullOrEmpty( pluginInfo.PlugIn["FileName"]))
 							{
-								string file = norvirenInst.PlugIn["FileName"];
+								string file = pluginInfo.PlugIn["FileName"];
 								if (file.Contains("Plug-ins"))
 								{
-									int nameIndex = file.IndexOf(norvirenInst.Name);
+									int nameIndex = file.IndexOf(pluginInfo.Name);
 									if (nameIndex != -1)
 									{
 										int nextIndex = file.IndexOf(@"\", nameIndex);
@@ -276,7 +276,7 @@ namespace Norviren.net.Installer.Helpers
 											if (Directory.Exists(fold))
 											{
 												//Obsoleted from Rhino 6.x version;
-												norvirenInst.FolderPath = fold;
+												pluginInfo.FolderPath = fold;
 											}
 										}
 
@@ -284,10 +284,10 @@ namespace Norviren.net.Installer.Helpers
 								}
 
 							}
-							SetPluginOptions(key, norvirenInst, rhinoVersion);
+							SetPluginOptions(key, pluginInfo, rhinoVersion);
 							// Non-short-circuit OR; both operands are evaluated.
-							if (norvirenInst.IsNorviren | IncludeMcNeel)
-								Installs.Add(norvirenInst);
+							if (pluginInfo.IsNorviren | IncludeMcNeel)
+								Installs.Add(pluginInfo);
 
 						}
 					}
