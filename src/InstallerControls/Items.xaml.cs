@@ -1,6 +1,5 @@
 using Norviren.net.Installer.Helpers;
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
